@@ -480,7 +480,7 @@ namespace StandIn
         // Starts the app anew at the URI, else at its manifest's start page.
         public static void Launch(Type app, Uri uri = null) => Run(() =>
         {
-            Back(close: true);
+            Close();
             appType = app;
             foreach (IApplicationService service in ((Application)Activator.CreateInstance(app)).ApplicationLifetimeObjects)
             {
@@ -496,15 +496,20 @@ namespace StandIn
         public static void Pick(TimeSpan length) => Run(() => ((TimeSpanPicker.PickerPage)Page).Pick(length));
 
         // The Back key; on the first page it closes the app.
-        public static void Back() => Run(() => Back(close: false));
-
-        static void Back(bool close)
+        public static void Back() => Run(() =>
         {
-            if (!close && Frame?.CanGoBack == true)
+            if (Frame?.CanGoBack == true)
             {
                 Frame.GoBack();
-                return;
             }
+            else
+            {
+                Close();
+            }
+        });
+
+        static void Close()
+        {
             foreach (IApplicationService service in Application.Current?.ApplicationLifetimeObjects ?? new object[0])
             {
                 service.StopService();
