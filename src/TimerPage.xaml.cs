@@ -160,10 +160,11 @@ namespace Stop_the_Music_
             if (txtTime != null)
             {
                 txtTime.Text = e.NewValue.Hours.ToString().PadLeft(2, '0') + ":" + e.NewValue.Minutes.ToString().PadLeft(2, '0');
+                // A countdown from zero never ends, so zero disables Start (Pin) again.
+                ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = e.NewValue != new TimeSpan(0, 0, 0, 0);
 
                 if (e.NewValue != new TimeSpan(0, 0, 0, 0))
                 {
-                    ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = true;
                     txtStatus.Text = bPin ? "Tap Pin..." : "Tap Start...";
                 }
             }
@@ -223,7 +224,7 @@ namespace Stop_the_Music_
         // Restart button event handler
         void RestartButton_Click(object sender, EventArgs e)
         {
-            ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = true;
+            ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = _tsTimerOriginalTime != new TimeSpan(0, 0, 0, 0);
             ((ApplicationBarIconButton)ApplicationBar.Buttons[1]).IsEnabled = false;
             ((ApplicationBarIconButton)ApplicationBar.Buttons[2]).IsEnabled = false;
 

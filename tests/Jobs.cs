@@ -51,10 +51,10 @@ namespace Tests
         [Fact]
         public void PickedLengthIsShownAndEnablesStart()
         {
-            Open("定时器", 0);
-            Shows("点击定时器... | 00:00\n(开始)");
-            Pick(90);
+            Open("定时器", 90);
             Shows("Tap Start... | 01:30\n[开始] (暂停) (撤销)");
+            Pick(0);
+            Shows("00:00\n(开始)");
         }
 
         [Fact]
@@ -88,15 +88,16 @@ namespace Tests
         [Fact]
         public void ResetShowsThePickedLengthAgain()
         {
-            Open("定时器", 2);
+            Open("定时器", 1);
             Phone.Press("开始");
             Thread.Sleep(Tick);
             Phone.Press("撤销");
-            Shows("Tap Start... | 00:02\n[开始] (暂停) (撤销)");
-            Pick(0);
+            Shows("Tap Start... | 00:01\n[开始] (暂停) (撤销)");
             Phone.Press("开始");
+            Thread.Sleep(Tick);
+            Pick(0);
             Phone.Press("撤销");
-            Shows("点击定时器... | 00:00");
+            Shows("点击定时器... | 00:00\n(开始)");
         }
 
         [Fact]
