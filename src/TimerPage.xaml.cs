@@ -101,7 +101,7 @@ namespace Stop_the_Music_
 
                             // A zero length is only shown, not started, because the countdown
                             // would pass zero without ever matching it.
-                            if (_tsTimerOriginalTime != new TimeSpan(0, 0, 0, 0))
+                            if (_tsTimerOriginalTime != TimeSpan.Zero)
                             {
                                 StartButton_Click(this, EventArgs.Empty);
                             }
@@ -161,9 +161,9 @@ namespace Stop_the_Music_
             {
                 txtTime.Text = e.NewValue.Hours.ToString().PadLeft(2, '0') + ":" + e.NewValue.Minutes.ToString().PadLeft(2, '0');
                 // A countdown from zero never ends, so zero disables Start (Pin) again.
-                ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = e.NewValue != new TimeSpan(0, 0, 0, 0);
+                ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = e.NewValue != TimeSpan.Zero;
 
-                if (e.NewValue != new TimeSpan(0, 0, 0, 0))
+                if (e.NewValue != TimeSpan.Zero)
                 {
                     txtStatus.Text = bPin ? "Tap Pin..." : "Tap Start...";
                 }
@@ -224,7 +224,7 @@ namespace Stop_the_Music_
         // Restart button event handler
         void RestartButton_Click(object sender, EventArgs e)
         {
-            ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = _tsTimerOriginalTime != new TimeSpan(0, 0, 0, 0);
+            ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = _tsTimerOriginalTime != TimeSpan.Zero;
             ((ApplicationBarIconButton)ApplicationBar.Buttons[1]).IsEnabled = false;
             ((ApplicationBarIconButton)ApplicationBar.Buttons[2]).IsEnabled = false;
 
@@ -238,7 +238,7 @@ namespace Stop_the_Music_
                 txtTime.Text = _tsTimerOriginalTime.Hours.ToString().PadLeft(2, '0') + ":" + _tsTimerOriginalTime.Minutes.ToString().PadLeft(2, '0');
             }
 
-            if (_tsTimerOriginalTime != new TimeSpan(0, 0, 0, 0))
+            if (_tsTimerOriginalTime != TimeSpan.Zero)
             {
                 txtStatus.Text = "Tap Start...";
             }
@@ -290,7 +290,7 @@ namespace Stop_the_Music_
             {
                 txtTime.Text = _tsTimerCurrentTime.Hours.ToString().PadLeft(2, '0') + ":" + _tsTimerCurrentTime.Minutes.ToString().PadLeft(2, '0');
 
-                if (_tsTimerCurrentTime == new TimeSpan(0, 0, 0, 0))
+                if (_tsTimerCurrentTime == TimeSpan.Zero)
                 {
                     MainPage.StopTheMusic();
                     txtStatus.Text = "Stopped!";
@@ -300,7 +300,7 @@ namespace Stop_the_Music_
 
             // The stop is checked here as well, since the dispatched block runs later; stopping
             // the timer on this thread prevents one more tick going below zero.
-            if (_tsTimerCurrentTime == new TimeSpan(0, 0, 0, 0))
+            if (_tsTimerCurrentTime == TimeSpan.Zero)
             {
                 _bTimerRunning = false;
                 _tStopTheMusic.Dispose();
