@@ -192,7 +192,7 @@ namespace Stop_the_Music_
             {
                 // Resume keeps the remaining time; a fresh start or a change while paused reloads
                 // the full length.
-                if (!_bTimerPaused || ((_bTimerPaused && _bTimerChanged)))
+                if (!_bTimerPaused || (_bTimerPaused && _bTimerChanged))
                 {
                     _tsTimerCurrentTime = _tsTimerOriginalTime;
                 }
