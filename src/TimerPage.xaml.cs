@@ -82,7 +82,7 @@ namespace Stop_the_Music_
 
                     ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).Click += new EventHandler(StartButton_Click);
                     ((ApplicationBarIconButton)ApplicationBar.Buttons[1]).Click += new EventHandler(PauseButton_Click);
-                    ((ApplicationBarIconButton)ApplicationBar.Buttons[2]).Click += new EventHandler(RestartButton_Click);
+                    ((ApplicationBarIconButton)ApplicationBar.Buttons[2]).Click += new EventHandler(ResetButton_Click);
 
                     string timer;
                     string length;
@@ -221,8 +221,8 @@ namespace Stop_the_Music_
             txtStatus.Text = "Paused";
         }
 
-        // Restart button event handler
-        void RestartButton_Click(object sender, EventArgs e)
+        // Reset button event handler
+        void ResetButton_Click(object sender, EventArgs e)
         {
             ((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled = _tsTimerOriginalTime != TimeSpan.Zero;
             ((ApplicationBarIconButton)ApplicationBar.Buttons[1]).IsEnabled = false;
